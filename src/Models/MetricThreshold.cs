@@ -1,0 +1,1 @@
+namespace SensorMonitor.Models { public class MetricThreshold { public double Lower { get; set; } public double Upper { get; set; } public double Hysteresis { get; set; } public bool Enabled { get; set; } = true; } }
