@@ -10,8 +10,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Client.Options;
 using SensorMonitor.Models;
 
 namespace SensorMonitor.Services
@@ -28,18 +26,18 @@ namespace SensorMonitor.Services
             // A call while connected does nothing; a call while disconnected replaces both the
             // client and the token source.
             if (IsConnected) return; _cts = new CancellationTokenSource();
-            var factory = new MqttFactory(); _client = factory.CreateMqttClient();
-            _client.UseApplicationMessageReceivedHandler(e => { var payload = System.Text.Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? Array.Empty<byte>()); _processor.Process(payload, AccessProtocol.MQTT, e.ApplicationMessage.Topic); });
+            var factory = new MqttClientFactory(); _client = factory.CreateMqttClient();
+            _client.ApplicationMessageReceivedAsync += e => { var payload = e.ApplicationMessage.ConvertPayloadToString(); _processor.Process(payload, AccessProtocol.MQTT, e.ApplicationMessage.Topic); return Task.CompletedTask; };
             // The + wildcard matches exactly one topic level.
-            _client.UseConnectedHandler(async e => { ConnectionChanged?.Invoke(true, "MQTT服务已连接"); await _client.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic("/public/+/subscribe").WithAtMostOnceQoS().Build()); });
-            _client.UseDisconnectedHandler(async e => { ConnectionChanged?.Invoke(false, "MQTT服务断开"); if (_settings.MqttAutoReconnect && !_cts.IsCancellationRequested) { await Task.Delay(3000); try { await ConnectAsync(); } catch { } } });
+            _client.ConnectedAsync += async e => { ConnectionChanged?.Invoke(true, "MQTT服务已连接"); await _client.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic("/public/+/subscribe").WithAtMostOnceQoS().Build()); };
+            _client.DisconnectedAsync += async e => { ConnectionChanged?.Invoke(false, "MQTT服务断开"); if (_settings.MqttAutoReconnect && !_cts.IsCancellationRequested) { await Task.Delay(3000); try { await ConnectAsync(); } catch { } } };
             await ConnectAsync();
         }
         /// <summary>
         /// A random eight-character hexadecimal suffix gives each connection its own client id, so
         /// two running instances do not displace each other at the broker.
         /// </summary>
-        private Task ConnectAsync() => _client.ConnectAsync(new MqttClientOptionsBuilder().WithClientId("STSensorManager-" + Guid.NewGuid().ToString("N").Substring(0, 8)).WithTcpServer(_settings.MqttHost, _settings.MqttPort).WithCredentials(_settings.MqttUsername, _settingsService.Unprotect(_settings.EncryptedMqttPassword)).WithCleanSession(true).Build(), _cts.Token);
-        public async Task StopAsync() { _cts?.Cancel(); if (_client?.IsConnected == true) await _client.DisconnectAsync(); ConnectionChanged?.Invoke(false, "MQTT服务已停止"); }
+        private Task ConnectAsync() => _client.ConnectAsync(new MqttClientOptionsBuilder().WithClientId("STSensorManager-" + Guid.NewGuid().ToString("N").Substring(0, 8)).WithTcpServer(_settings.MqttHost, _settings.MqttPort).WithCredentials(_settings.MqttUsername, _settingsService.Unprotect(_settings.EncryptedMqttPassword)).WithTlsOptions(o => o.UseTls(_settings.MqttTls)).WithCleanSession(true).Build(), _cts.Token);
+        public async Task StopAsync() { _cts?.Cancel(); if (_client?.IsConnected == true) await _client.DisconnectAsync(new MqttClientDisconnectOptionsBuilder().Build()); ConnectionChanged?.Invoke(false, "MQTT服务已停止"); }
     }
 }

@@ -13,7 +13,6 @@ using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Controls;
 using System.IO;
-using MQTTnet.Client;
 using SensorMonitor.Models;
 
 namespace SensorMonitor.Views
@@ -104,12 +103,13 @@ namespace SensorMonitor.Views
                 string pass = string.IsNullOrEmpty(MqttPassword.Password)
                     ? App.Runtime.SettingsService.Unprotect(App.Runtime.Settings.EncryptedMqttPassword)
                     : MqttPassword.Password;
-                var client = new MQTTnet.MqttFactory().CreateMqttClient();
+                var client = new MQTTnet.MqttClientFactory().CreateMqttClient();
                 // A random 8-hex-character suffix gives each test its own client ID.
-                var options = new MQTTnet.Client.Options.MqttClientOptionsBuilder()
+                var options = new MQTTnet.MqttClientOptionsBuilder()
                     .WithClientId("STSensorManager-Test-" + Guid.NewGuid().ToString("N").Substring(0,8))
                     .WithTcpServer(MqttHost.Text.Trim(), port)
                     .WithCredentials(MqttUser.Text.Trim(), pass)
+                    .WithTlsOptions(o => o.UseTls(TlsBox.IsChecked == true))
                     .WithCleanSession(true)
                     .Build();
                 // A connect that takes longer than 10 seconds is cancelled. The resulting
@@ -117,7 +117,7 @@ namespace SensorMonitor.Views
                 using (var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10)))
                     await client.ConnectAsync(options, timeout.Token);
                 MqttResult.Text = client.IsConnected ? "连接测试成功" : "连接测试失败";
-                if (client.IsConnected) await client.DisconnectAsync();
+                if (client.IsConnected) await client.DisconnectAsync(new MQTTnet.MqttClientDisconnectOptionsBuilder().Build());
             }
             catch (Exception ex) { MqttResult.Text = "失败：" + ex.GetBaseException().Message; }
         }

@@ -1,0 +1,5 @@
+using System; using System.Linq;
+namespace SensorMonitor.Models { public enum AccessProtocol { MQTT, TCP } public enum DeviceState { Unknown = 0, Online, Offline, Disabled }
+public class Device { public long Id { get; set; } public string Name { get; set; } public string Mac { get; set; } public AccessProtocol Protocol { get; set; } public string Series { get; set; } public string ModelCode { get; set; } public string ConnectionMethod { get; set; } public string IpAddress { get; set; } public string Location { get; set; } public string Notes { get; set; } public string FirmwareVersion { get; set; } public int ReportIntervalSeconds { get; set; } = 5; public bool Enabled { get; set; } = true; public DeviceState State { get; set; } public DateTime? LastReceivedAt { get; set; } public bool HasActiveAlarm { get; set; }
+public double? Temperature { get; set; } public double? Humidity { get; set; } public double? Pressure { get; set; } public double? Altitude { get; set; }
+public static string NormalizeMac(string mac) => string.IsNullOrWhiteSpace(mac) ? "" : new string(mac.Where(Uri.IsHexDigit).Select(char.ToLowerInvariant).ToArray()); } }

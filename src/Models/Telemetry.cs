@@ -1,0 +1,2 @@
+using System;
+namespace SensorMonitor.Models { public class Telemetry { public long Id { get; set; } public long DeviceId { get; set; } public string DeviceName { get; set; } public string DeviceMac { get; set; } public DateTime ReceivedAt { get; set; } public double? Temperature { get; set; } public double? Humidity { get; set; } public double? Pressure { get; set; } public double? Altitude { get; set; } public string RawPayload { get; set; } } }
