@@ -25,9 +25,8 @@ namespace SensorMonitor.Tests
                 await client.ConnectAsync("127.0.0.1", bench.Settings.TcpListenPort);
                 var stream = client.GetStream();
                 var third = Bench.Reading("AA:BB:CC:00:00:01", 23);
-                await stream.WriteAsync(Encoding.UTF8.GetBytes(Bench.Reading("AA:BB:CC:00:00:01", 21) + Bench.Reading("AA:BB:CC:00:00:01", 22) + third.Substring(0, 40)));
-                await stream.FlushAsync(); await Task.Delay(200);
-                await stream.WriteAsync(Encoding.UTF8.GetBytes(third.Substring(40)));
+                foreach (var part in new[] { Bench.Reading("AA:BB:CC:00:00:01", 21) + Bench.Reading("AA:BB:CC:00:00:01", 22), third.Substring(0, 40), third.Substring(40) })
+                { await stream.WriteAsync(Encoding.UTF8.GetBytes(part)); await Task.Delay(200); }
 
                 Bench.WaitFor(() => bench.Db.QueryTelemetry(null, DateTime.Today, DateTime.Now.AddMinutes(1)).Count == 3);
                 Assert.Equal(new double?[] { 21, 22, 23 }, bench.Db.QueryTelemetry(null, DateTime.Today, DateTime.Now.AddMinutes(1)).Select(t => t.Temperature).OrderBy(t => t));
