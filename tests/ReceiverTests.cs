@@ -37,6 +37,32 @@ namespace SensorMonitor.Tests
         }
 
         [Fact]
+        public async Task Tcp_readings_from_clients_sending_at_once_raise_each_alarm_once()
+        {
+            // Enough pool threads for the eight client handlers to run at once, as on a machine with more cores.
+            System.Threading.ThreadPool.SetMinThreads(16, 16);
+            var bench = new Bench(Bench.Device("tcp", "AA:BB:CC:00:00:01"));
+            var tcp = new TcpServerService(bench.Settings, bench.Processor);
+            await tcp.StartAsync();
+            try
+            {
+                var clients = Enumerable.Range(0, 8).Select(_ => new TcpClient()).ToArray();
+                foreach (var client in clients) await client.ConnectAsync("127.0.0.1", bench.Settings.TcpListenPort);
+                Bench.WaitFor(() => tcp.ClientCount == 8);
+                for (int round = 1; round <= 6; round++)
+                {
+                    var reading = Encoding.UTF8.GetBytes(Bench.Reading("AA:BB:CC:00:00:01", round % 2 == 1 ? 99 : 20));
+                    await Task.WhenAll(clients.Select(c => c.GetStream().WriteAsync(reading).AsTask()));
+                    Bench.WaitFor(() => bench.Db.QueryTelemetry(null, DateTime.Today, DateTime.Now.AddMinutes(1)).Count == 8 * round);
+                }
+                Assert.Single(bench.Db.GetEvents(), e => e.EventType == "Online");
+                Assert.Equal(3, bench.Db.GetAlarms(DateTime.Today, DateTime.Now.AddMinutes(1)).Count);
+                foreach (var client in clients) client.Dispose();
+            }
+            finally { tcp.Stop(); }
+        }
+
+        [Fact]
         public async Task Mqtt_reading_without_sta_mac_is_matched_by_the_topic_mac_and_stop_disconnects()
         {
             var bench = new Bench(Bench.Device("mqtt", "AA:BB:CC:00:00:02", AccessProtocol.MQTT));
