@@ -103,7 +103,7 @@ namespace SensorMonitor.Views
                 string pass = string.IsNullOrEmpty(MqttPassword.Password)
                     ? App.Runtime.SettingsService.Unprotect(App.Runtime.Settings.EncryptedMqttPassword)
                     : MqttPassword.Password;
-                var client = new MQTTnet.MqttClientFactory().CreateMqttClient();
+                using var client = new MQTTnet.MqttClientFactory().CreateMqttClient();
                 // A random 8-hex-character suffix gives each test its own client ID.
                 var options = new MQTTnet.MqttClientOptionsBuilder()
                     .WithClientId("STSensorManager-Test-" + Guid.NewGuid().ToString("N").Substring(0,8))
@@ -132,8 +132,9 @@ namespace SensorMonitor.Views
         private void Cleanup_Click(object s, RoutedEventArgs e)
         {
             // The cleanup call is synchronous on the UI thread, so the confirmation appears only
-            // after it returns.
-            App.Runtime.Database.Cleanup();
+            // after it returns; an error, such as a data folder that cannot be opened, is shown instead.
+            try { App.Runtime.Database.Cleanup(); }
+            catch (Exception ex) { MessageBox.Show("清理失败：" + ex.Message, "数据清理"); return; }
             MessageBox.Show("过期数据清理完成。", "数据清理");
         }
 
@@ -141,9 +142,13 @@ namespace SensorMonitor.Views
         {
             // Creating the folder first (no effect if it already exists) lets Explorer open a
             // directory nothing has written yet. The quotes keep a path with spaces as one
-            // argument.
-            Directory.CreateDirectory(DataPath.Text);
-            System.Diagnostics.Process.Start("explorer.exe", "\"" + DataPath.Text + "\"");
+            // argument. An empty or invalid path is reported instead.
+            try
+            {
+                Directory.CreateDirectory(DataPath.Text);
+                System.Diagnostics.Process.Start("explorer.exe", "\"" + DataPath.Text + "\"");
+            }
+            catch (Exception ex) { MessageBox.Show("无法打开数据目录：" + ex.Message, "数据目录"); }
         }
     }
 }
