@@ -28,13 +28,13 @@ void Query(){var device=DeviceBox.SelectedItem as Device;var rows=App.Runtime.Da
 /// readings of 18.3 to 67 give floor(1.83)*10=10 and ceil(6.7)*10=70, which widen to -20..100,
 /// while -31.5 gives floor(-3.15)*10=-40 as the minimum.
 /// </summary>
-void BuildPlot(IList<Telemetry>rows){var model=new PlotModel{Title="历史趋势",IsLegendVisible=true};model.Axes.Add(new DateTimeAxis{Position=AxisPosition.Bottom,StringFormat="MM-dd HH:mm"});var temperatures=rows.SelectMany(x=>new double?[]{HistoryTemperature.IsChecked==true?x.Temperature:null,HistoryHumidity.IsChecked==true?x.Humidity:null}).Where(x=>x.HasValue).Select(x=>x!.Value).ToList();double minTemperature=Math.Min(-20,temperatures.Any()?Math.Floor(temperatures.Min()/10)*10:-20),maxTemperature=Math.Max(100,temperatures.Any()?Math.Ceiling(temperatures.Max()/10)*10:100);if(HistoryTemperature.IsChecked==true||HistoryHumidity.IsChecked==true)
-model.Axes.Add(new LinearAxis{Key="environment",Position=AxisPosition.Left,Minimum=minTemperature,Maximum=maxTemperature,MajorStep=10,MinorStep=5,MajorGridlineStyle=LineStyle.Solid,MinorGridlineStyle=LineStyle.Dot,MajorGridlineColor=OxyColor.FromAColor(45,OxyColors.Gray),MinorGridlineColor=OxyColor.FromAColor(22,OxyColors.Gray),Title="温度(℃) / 湿度(%RH)"});
-if(HistoryTemperature.IsChecked==true)AddSeries(model,"environment","温度",OxyColors.DodgerBlue,rows.Select(x=>(x.ReceivedAt,(double?)x.Temperature)));
-if(HistoryHumidity.IsChecked==true)AddSeries(model,"environment","湿度",OxyColors.SeaGreen,rows.Select(x=>(x.ReceivedAt,(double?)x.Humidity)));
+void BuildPlot(IList<Telemetry>rows){var model=new PlotModel{Title="历史趋势",IsLegendVisible=true};model.Axes.Add(new DateTimeAxis{Position=AxisPosition.Bottom,StringFormat="MM-dd HH:mm"});var environmentValues=rows.SelectMany(x=>new double?[]{HistoryTemperature.IsChecked==true?x.Temperature:null,HistoryHumidity.IsChecked==true?x.Humidity:null}).Where(x=>x.HasValue).Select(x=>x!.Value).ToList();double envMin=Math.Min(-20,environmentValues.Any()?Math.Floor(environmentValues.Min()/10)*10:-20),envMax=Math.Max(100,environmentValues.Any()?Math.Ceiling(environmentValues.Max()/10)*10:100);if(HistoryTemperature.IsChecked==true||HistoryHumidity.IsChecked==true)
+model.Axes.Add(new LinearAxis{Key="environment",Position=AxisPosition.Left,Minimum=envMin,Maximum=envMax,MajorStep=10,MinorStep=5,MajorGridlineStyle=LineStyle.Solid,MinorGridlineStyle=LineStyle.Dot,MajorGridlineColor=OxyColor.FromAColor(45,OxyColors.Gray),MinorGridlineColor=OxyColor.FromAColor(22,OxyColors.Gray),Title="温度(℃) / 湿度(%RH)"});
+if(HistoryTemperature.IsChecked==true)AddSeries(model,"environment","温度",OxyColors.DodgerBlue,rows.Select(x=>(x.ReceivedAt,x.Temperature)));
+if(HistoryHumidity.IsChecked==true)AddSeries(model,"environment","湿度",OxyColors.SeaGreen,rows.Select(x=>(x.ReceivedAt,x.Humidity)));
 // Tier 0 puts the pressure axis next to the plot. Altitude's tier 1 sits outside it.
-if(HistoryPressure.IsChecked==true)AddRightMetric(model,"pressure","气压","hPa",OxyColors.DarkOrange,0,800,1200,rows.Select(x=>(x.ReceivedAt,(double?)x.Pressure)));
-if(HistoryAltitude.IsChecked==true)AddRightMetric(model,"altitude","高度","m",OxyColor.FromRgb(124,77,255),1,0,1000,rows.Select(x=>(x.ReceivedAt,(double?)x.Altitude)));
+if(HistoryPressure.IsChecked==true)AddRightMetric(model,"pressure","气压","hPa",OxyColors.DarkOrange,0,800,1200,rows.Select(x=>(x.ReceivedAt,x.Pressure)));
+if(HistoryAltitude.IsChecked==true)AddRightMetric(model,"altitude","高度","m",OxyColor.FromRgb(124,77,255),1,0,1000,rows.Select(x=>(x.ReceivedAt,x.Altitude)));
 Plot=model;}
 /// <summary>
 /// The input is copied to a list because it is read twice. The default range only grows. For

@@ -62,12 +62,12 @@ namespace SensorMonitor.Views
             double envMax = Math.Max(100, environmentValues.Any() ? Math.Ceiling(environmentValues.Max() / 10) * 10 : 100);
             // Temperature and humidity share this one axis through the key "environment".
             if (TrendTemperature.IsChecked == true || TrendHumidity.IsChecked == true) model.Axes.Add(new LinearAxis { Key = "environment", Position = AxisPosition.Left, Minimum = envMin, Maximum = envMax, MajorStep = 10, MinorStep = 5, MajorGridlineStyle = LineStyle.Solid, MinorGridlineStyle = LineStyle.Dash, MajorGridlineColor = OxyColor.FromAColor(45, OxyColors.Gray), MinorGridlineColor = OxyColor.FromAColor(22, OxyColors.Gray), Title = "温度(℃) / 湿度(%RH)" });
-            if (TrendTemperature.IsChecked == true) AddSeries(model, "environment", "温度", OxyColors.DodgerBlue, data.Select(x => (x.ReceivedAt, (double?)x.Temperature)));
-            if (TrendHumidity.IsChecked == true) AddSeries(model, "environment", "湿度", OxyColors.SeaGreen, data.Select(x => (x.ReceivedAt, (double?)x.Humidity)));
+            if (TrendTemperature.IsChecked == true) AddSeries(model, "environment", "温度", OxyColors.DodgerBlue, data.Select(x => (x.ReceivedAt, x.Temperature)));
+            if (TrendHumidity.IsChecked == true) AddSeries(model, "environment", "湿度", OxyColors.SeaGreen, data.Select(x => (x.ReceivedAt, x.Humidity)));
             // Pressure sits on the inner right tier (0). Altitude uses tier 1, so its axis is
             // drawn outside the pressure axis.
-            if (TrendPressure.IsChecked == true) AddRightMetric(model, "pressure", "气压", "hPa", OxyColors.DarkOrange, 0, 800, 1200, data.Select(x => (x.ReceivedAt, (double?)x.Pressure)));
-            if (TrendAltitude.IsChecked == true) AddRightMetric(model, "altitude", "高度", "m", OxyColor.FromRgb(124, 77, 255), 1, 0, 1000, data.Select(x => (x.ReceivedAt, (double?)x.Altitude)));
+            if (TrendPressure.IsChecked == true) AddRightMetric(model, "pressure", "气压", "hPa", OxyColors.DarkOrange, 0, 800, 1200, data.Select(x => (x.ReceivedAt, x.Pressure)));
+            if (TrendAltitude.IsChecked == true) AddRightMetric(model, "altitude", "高度", "m", OxyColor.FromRgb(124, 77, 255), 1, 0, 1000, data.Select(x => (x.ReceivedAt, x.Altitude)));
             // Resetting DataContext makes the PlotView binding read the new TrendPlot. The reset
             // is skipped while DataContext is still null during construction.
             TrendPlot = model; if (DataContext != null) { DataContext = null; DataContext = this; }
